@@ -54,7 +54,7 @@ namespace Elsaro.Launch {
       // Called before anything can show a window. Any failure leaves English,
       // which is always safe.
       try {
-        spanish = ParseSpanish(ArgValue(args), DisplayLanguage());
+        spanish = ParseSpanish(ArgValue(args) ?? Environment.GetEnvironmentVariable(LanguageEnv), DisplayLanguage());
       } catch {
         spanish = false;
       }
