@@ -175,7 +175,7 @@ namespace Elsaro.Launch {
       EnumProc cb = delegate(IntPtr hwnd, IntPtr lParam) {
         if (!IsWindowVisible(hwnd)) return true;
         // 4 is GW_OWNER; an owned window is a popup rather than a top-level window.
-        if (GetWindow(hwnd, 4) != IntPtr.Zero) return true; // GW_OWNER: popup, not top level
+        if (GetWindow(hwnd, 4) != IntPtr.Zero) return true;
         uint pid;
         GetWindowThreadProcessId(hwnd, out pid);
         bool ours = false;
@@ -316,11 +316,10 @@ namespace Elsaro.Launch {
       catch { return found; }
       for (int i = 0; i < all.Length; i++) {
         try {
-          try {
-            string name = all[i].ProcessName;
-            if (name != null && name.IndexOf("msedge",
-                StringComparison.OrdinalIgnoreCase) >= 0) found.Add(all[i].Id);
-          } catch {}
+          string name = all[i].ProcessName;
+          if (name != null && name.IndexOf("msedge",
+              StringComparison.OrdinalIgnoreCase) >= 0) found.Add(all[i].Id);
+        } catch {
         } finally { all[i].Dispose(); }
       }
       return found;
