@@ -152,9 +152,9 @@ namespace Elsaro.Launch {
       while (true) {
         // The launched pid seeds the set so its descendants are searched even before any command
         // line can be read to carry the profile marker.
-        List<int> seedMarker = new List<int>();
-        if (launchedPid > 0) seedMarker.Add(launchedPid);
-        List<int> pids = AppHost.ProfilePids(profile, seedMarker);
+        List<int> seedPids = new List<int>();
+        if (launchedPid > 0) seedPids.Add(launchedPid);
+        List<int> pids = AppHost.ProfilePids(profile, seedPids);
         IntPtr existing = AppHost.FindMatchingWindow(pids, true);
         IntPtr chromeExisting = AppHost.FindMatchingWindow(pids, false);
         long elapsed = (long)(DateTime.UtcNow - started).TotalMilliseconds;
